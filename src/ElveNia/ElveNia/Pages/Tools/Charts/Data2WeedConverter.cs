@@ -1,0 +1,18 @@
+using System;
+using System.Globalization;
+using Xamarin.Forms;
+
+namespace ElveNia.Pages
+{
+    class Data2WeedConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            return ((DateTime)value).ToString("ddd");
+        }
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}
