@@ -20,7 +20,7 @@ namespace ElveNia.Helpers
         {
             if (_SQLiteConnection == null)
             {
-                _SQLiteConnection = new SQLite.SQLiteConnection(_SqlDictionary[typeof(T)], true, EnAndDeHelper.DefaultKey);
+                _SQLiteConnection = new SQLite.SQLiteConnection(new SQLiteConnectionString(_SqlDictionary[typeof(T)], true, EnAndDeHelper.DefaultKey));
                 _SQLiteConnection.CreateTable<T>();
             }
             return _SQLiteConnection;

@@ -14,11 +14,11 @@ namespace MineNor.Helpers
         /// <summary>
         /// 网址
         /// </summary>
-        static readonly string baseUrl = "https://diary-api.example:88/";
+        static readonly string baseUrl = Environment.GetEnvironmentVariable("ELVENIA_API") ?? "https://diary-api.example:88/";
         /// <summary>
         /// 扩展网址
         /// </summary>
-        static readonly string extentionUrl = "https://diary-api.example:89/";
+        static readonly string extentionUrl = Environment.GetEnvironmentVariable("ELVENIA_RTF_API") ?? "https://diary-api.example:89/";
         /// <summary>
         /// 执行请求
         /// </summary>

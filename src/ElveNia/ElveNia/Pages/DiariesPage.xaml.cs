@@ -9,9 +9,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using MineNor;
-using MineNor.RTF;
 using MineNor.Helpers;
-using ElveNia.Settings;
 using ElveNia.Model;
 using ElveNia.Helpers;
 

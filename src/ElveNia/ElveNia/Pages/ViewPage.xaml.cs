@@ -29,7 +29,7 @@ namespace ElveNia.Pages
             {
                 return;
             }
-            await PopupHelper.ShowLoading(this);
+            await PopupHelper.ShowLoading(this, true);
             try
             {
                 DiaryModel = BindingContext as DiaryModel;
@@ -67,7 +67,7 @@ namespace ElveNia.Pages
             {
                 if (await DisplayAlert("确认删除", "确认删除该日记吗？该操作不可恢复！", "确认", "点错了"))
                 {
-                    await PopupHelper.ShowLoading(this);
+                    await PopupHelper.ShowLoading(this, true);
                     try
                     {
                         await WebApiHelper.PostData("Diary", "DeleteDiary", DiaryModel.Diary.ID.ToString(), true);

@@ -1,0 +1,9 @@
+namespace ElveNia.Model
+{
+    /// <summary>
+    /// 存入SQLite的数据项
+    /// </summary>
+    interface ISQLiteItem
+    {
+    }
+}
