@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using ElveNia.DiaryApi;
 using Xunit;
@@ -15,14 +19,19 @@ namespace ElveNia.Tests
     {
         static readonly StringWriter Log = new StringWriter();
 
+        /// <summary>The way to the diary API and to the RTF service; either can be taken down.</summary>
+        public static Relay Api, Rtf;
+
         [ModuleInitializer]
         internal static void Setup()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("elvenia").FullName);
             Console.SetOut(TextWriter.Synchronized(Log));
-            var url = DiaryApiServer.Start();
-            Environment.SetEnvironmentVariable("ELVENIA_API", url);
-            Environment.SetEnvironmentVariable("ELVENIA_RTF_API", url);
+            var port = new Uri(DiaryApiServer.Start()).Port;
+            Api = new Relay(port);
+            Rtf = new Relay(port);
+            Environment.SetEnvironmentVariable("ELVENIA_API", Api.Url);
+            Environment.SetEnvironmentVariable("ELVENIA_RTF_API", Rtf.Url);
         }
 
         /// <summary>A new start of the app; without keepSettings, as newly installed.</summary>
@@ -36,6 +45,32 @@ namespace ElveNia.Tests
                 }
             }
             return new Phone.Phone();
+        }
+
+        /// <summary>Starts the app and logs in with the test account.</summary>
+        public static Phone.Phone LogInTestUser()
+        {
+            var phone = Start();
+            phone.Tap("Button 登录");
+            phone.Tap("Button 使用测试账号");
+            phone.Tap("Button 登录");
+            return phone;
+        }
+
+        /// <summary>Starts the app, signs a new account up and logs it in.</summary>
+        public static Phone.Phone SignUpAndLogIn(string account, string password = "secret1")
+        {
+            var phone = Start();
+            phone.Tap("Button 注册");
+            phone.Type("AccountEntry", account);
+            phone.Tap("Button 发送");
+            phone.Type("codeEntry", Code(account));
+            phone.Type("PasswordEntry", password);
+            phone.Type("PasswordAgain", password);
+            phone.Tap("Button 注册");
+            phone.Tap("Button 登录");
+            phone.Shows("tabs:");
+            return phone;
         }
 
         /// <summary>The number of the first screen line that holds the text.</summary>
@@ -71,9 +106,64 @@ namespace ElveNia.Tests
             return Regex.Matches(Log.ToString(), Regex.Escape(address) + ": (\\d{6})").Last().Groups[1].Value;
         }
 
+        public static string ServerLog => Log.ToString();
+
+        public static string NewPhoneNumber()
+        {
+            return "13" + Random.Shared.Next(100000000, 999999999);
+        }
+
         public static string NewEmail()
         {
             return "u" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@sample.example";
+        }
+    }
+
+    /// <summary>A loopback relay to the server stand-in; while down, it drops every connection.</summary>
+    class Relay
+    {
+        readonly TcpListener _Listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly List<TcpClient> _Open = new List<TcpClient>();
+        bool _Down;
+
+        public Relay(int port)
+        {
+            _Listener.Start();
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await _Listener.AcceptTcpClientAsync();
+                    if (_Down)
+                    {
+                        client.Close();
+                        continue;
+                    }
+                    var server = new TcpClient();
+                    await server.ConnectAsync(IPAddress.Loopback, port);
+                    lock (_Open)
+                    {
+                        _Open.AddRange(new[] { client, server });
+                    }
+                    _ = client.GetStream().CopyToAsync(server.GetStream());
+                    _ = server.GetStream().CopyToAsync(client.GetStream());
+                }
+            });
+        }
+
+        public string Url => "http://127.0.0.1:" + ((IPEndPoint)_Listener.LocalEndpoint).Port + "/";
+
+        public bool Down
+        {
+            set
+            {
+                _Down = value;
+                lock (_Open)
+                {
+                    _Open.ForEach(c => c.Close());
+                    _Open.Clear();
+                }
+            }
         }
     }
 }

@@ -97,6 +97,7 @@ namespace ElveNia.Pages
                 if (returnData == false) throw new Exception();
                 if (!string.IsNullOrEmpty(RecommentEntry.Text?.Trim()))
                 {
+                    user = JsonConvert.DeserializeObject<User>(await WebApiHelper.PostData("user", _IsEmail ? "LogInE" : "LogInP", "{\"" + (_IsEmail ? "email" : "phoneNumber") + "\":" + JsonConvert.ToString(_EP) + ", \"password\":" + JsonConvert.ToString(PasswordEntry.Text) + "}", true));
                     var result = await WebApiHelper.PostData("user", "appendVip",
                         "{\"userID\":" + user.ID + ", " + "\"days\":" + 10 + "}", true);
                     DateTime dateTime = DateTime.Parse(result.Substring(1, result.Length - 2));
