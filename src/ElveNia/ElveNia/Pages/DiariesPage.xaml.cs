@@ -123,7 +123,7 @@ namespace ElveNia.Pages
 
                 for (int i = 0; i < diaries.Count; i++)
                 {
-                    if (diaries[i].Title == null)
+                    if (string.IsNullOrEmpty(diaries[i].Title))
                         diaries[i].Title = "无标题";
 
                     if (diaries[i].UseMarkdown == true)
