@@ -74,6 +74,7 @@ namespace Phone
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("zh-CN");
             CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = new CultureInfo("zh-CN");
             Device.MainThread = _Context;
+            ModalNavigation.Instance.Stack.Clear();
             Alert.Pending.Clear();
             PopupNavigation.Instance.PopupStack.Clear();
             SynchronizationContext.SetSynchronizationContext(_Context);

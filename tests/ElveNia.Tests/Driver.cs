@@ -83,7 +83,8 @@ namespace ElveNia.Tests
 
         public static void Tap(this Phone.Phone phone, string text)
         {
-            Assert.Null(phone.Do("tap " + phone.N(text)));
+            var message = phone.Do("tap " + phone.N(text));
+            Assert.True(message == null, message + "\n" + phone.Screen());
         }
 
         public static void Type(this Phone.Phone phone, string field, string text)
