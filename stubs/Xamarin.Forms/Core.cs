@@ -482,11 +482,11 @@ namespace Xamarin.Forms
 
     public class Page : VisualElement
     {
-        bool _HasAppeared;
-
         public string Title { get => Get<string>(); set => Set(value); }
 
         public INavigation Navigation => ModalNavigation.Instance;
+
+        protected bool HasAppeared { get; private set; }
 
         public event EventHandler Appearing;
 
@@ -502,22 +502,22 @@ namespace Xamarin.Forms
 
         public virtual void SendAppearing()
         {
-            if (_HasAppeared)
+            if (HasAppeared)
             {
                 return;
             }
-            _HasAppeared = true;
+            HasAppeared = true;
             OnAppearing();
             Appearing?.Invoke(this, EventArgs.Empty);
         }
 
         public virtual void SendDisappearing()
         {
-            if (!_HasAppeared)
+            if (!HasAppeared)
             {
                 return;
             }
-            _HasAppeared = false;
+            HasAppeared = false;
             OnDisappearing();
             Disappearing?.Invoke(this, EventArgs.Empty);
         }
@@ -586,7 +586,6 @@ namespace Xamarin.Forms
     public class TabbedPage : Page
     {
         Page _CurrentPage;
-        bool _IsShown;
 
         public TabbedPage()
         {
@@ -600,12 +599,12 @@ namespace Xamarin.Forms
             get => _CurrentPage ?? Children.FirstOrDefault();
             set
             {
-                if (_IsShown)
+                if (HasAppeared)
                 {
                     CurrentPage.SendDisappearing();
                 }
                 _CurrentPage = value;
-                if (_IsShown)
+                if (HasAppeared)
                 {
                     value.SendAppearing();
                 }
@@ -620,14 +619,12 @@ namespace Xamarin.Forms
         public override void SendAppearing()
         {
             base.SendAppearing();
-            _IsShown = true;
             CurrentPage?.SendAppearing();
         }
 
         public override void SendDisappearing()
         {
             base.SendDisappearing();
-            _IsShown = false;
             CurrentPage?.SendDisappearing();
         }
     }
