@@ -48,7 +48,7 @@ namespace ElveNia.Tests
             phone.Shows("alert: 错误 | 账号已从" + account + "改为");
             phone.Do("ok");
             phone.Type("AccountEntry", account);
-            phone.Type("codeEntry", Driver.Code(account) == "000000" ? "000001" : "000000");
+            phone.Type("codeEntry", Driver.WrongCode(account));
             phone.Tap("Button 注册");
             phone.Shows("popup: 验证码不正确，请检查后重试");
             phone.Type("codeEntry", Driver.Code(account));

@@ -107,6 +107,12 @@ namespace ElveNia.Tests
             return Regex.Matches(Log.ToString(), Regex.Escape(address) + ": (\\d{6})").Last().Groups[1].Value;
         }
 
+        /// <summary>A code that is not the one the server stand-in last sent to the address.</summary>
+        public static string WrongCode(string address)
+        {
+            return Code(address) == "000000" ? "000001" : "000000";
+        }
+
         public static string ServerLog => Log.ToString();
 
         public static string NewPhoneNumber()

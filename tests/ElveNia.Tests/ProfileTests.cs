@@ -82,7 +82,7 @@ namespace ElveNia.Tests
             var newEmail = Driver.NewEmail();
             phone.Type("EmailEntry", newEmail);
             phone.Tap("Button 发送");
-            phone.Type("codeEntry", Driver.Code(newEmail) == "000000" ? "000001" : "000000");
+            phone.Type("codeEntry", Driver.WrongCode(newEmail));
             phone.Tap("Button 确定");
             phone.Shows("popup: 验证码不正确，请检查后重试。");
             phone.Type("codeEntry", Driver.Code(newEmail));
