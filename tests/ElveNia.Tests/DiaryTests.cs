@@ -90,6 +90,38 @@ namespace ElveNia.Tests
         }
 
         [Fact]
+        public void WritePageKeepsWorkingAndKeepsEditsWhileTheServerIsDown()
+        {
+            var phone = Driver.SignUpAndLogIn(Driver.NewEmail());
+            try
+            {
+                Driver.Api.Down = true;
+                phone.Tap("Button add.png");
+                phone.Shows("alert: 加载错误");
+                phone.Do("ok");
+                phone.Type("titleEntry", "未加载");
+                Driver.Api.Down = false;
+                phone.Do("date 2 " + Day(1));
+                phone.Type("titleEntry", "没存上");
+                Driver.Api.Down = true;
+                phone.Tap("Button 保存");
+                phone.Shows("alert: 保存失败");
+                phone.Do("ok");
+                phone.Shows("== WritePage ==", "Entry titleEntry: \"没存上\"");
+                phone.Do("date 2 " + Day(2));
+                phone.Do("no");
+                phone.Shows("alert: 加载错误");
+                phone.Do("ok");
+                phone.Shows("DatePicker datePicker: " + Day(1), "Entry titleEntry: \"没存上\"");
+                Assert.DoesNotContain("crash:", phone.Screen());
+            }
+            finally
+            {
+                Driver.Api.Down = false;
+            }
+        }
+
+        [Fact]
         public void EditFromViewWarnsForRichTextAndSavingClosesBoth()
         {
             var phone = Driver.SignUpAndLogIn(Driver.NewEmail());

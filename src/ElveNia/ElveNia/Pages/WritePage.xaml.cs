@@ -187,6 +187,8 @@ namespace ElveNia.Pages
 
         private void MarkdownSwitch_Toggled(object sender, ToggledEventArgs e)
         {
+            if (DiaryModel == null)
+                return;
             if (markdownSwitch.IsToggled)
             {
                 UseMarkdown(true);
@@ -201,6 +203,8 @@ namespace ElveNia.Pages
 
         private void Editor_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (DiaryModel == null)
+                return;
             DiaryModel.DiaryContent = contentEditor.Text;
             haveEdit = true;
             if (DiaryModel.Diary.UseMarkdown)
@@ -311,7 +315,10 @@ namespace ElveNia.Pages
 
         private async void SaveButton_Click(object sender, EventArgs e)
         {
-            await Save();
+            if (!await Save())
+            {
+                return;
+            }
             if (DiariesPage.Current != null)
             {
                 DiariesPage.Current.NeedRefresh = true;
@@ -390,24 +397,32 @@ namespace ElveNia.Pages
 
         private void TitleEntry_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (DiaryModel == null)
+                return;
             DiaryModel.Diary.Title = titleEntry.Text;
             haveEdit = true;
         }
 
         private void WeatherEntry_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (DiaryModel == null)
+                return;
             DiaryModel.Diary.Weather = WeatherEntry.Text;
             haveEdit = true;
         }
 
         private void LocationEntry_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (DiaryModel == null)
+                return;
             DiaryModel.Diary.Location = LocationEntry.Text;
             haveEdit = true;
         }
 
         private void FeelingEntry_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (DiaryModel == null)
+                return;
             DiaryModel.Diary.Feelings = FeelingEntry.Text;
             haveEdit = true;
         }
@@ -446,8 +461,17 @@ namespace ElveNia.Pages
                 return;
             }
 
-            await GetDiary(int.Parse(datePicker.Date.ToString("yyMMdd")));
-            LoadDiary();
+            try
+            {
+                await GetDiary(int.Parse(datePicker.Date.ToString("yyMMdd")));
+                LoadDiary();
+            }
+            catch
+            {
+                await DisplayAlert("加载错误", "服务器连接错误", "关闭");
+                datePickerBack = true;
+                datePicker.Date = e.OldDate;
+            }
         }
     }
 }
