@@ -8,7 +8,7 @@ namespace ElveNia.Model
         /// ID
         /// </summary>
         public static readonly BindableProperty IDProperty =
-            BindableProperty.Create("ID", typeof(int), typeof(DiaryCell), "");
+            BindableProperty.Create("ID", typeof(int), typeof(DiaryCell), 0);
 
         public int ID { get; set; }
 
@@ -24,7 +24,7 @@ namespace ElveNia.Model
         /// 时间
         /// </summary>
         public static readonly BindableProperty TimeProperty =
-            BindableProperty.Create("Time", typeof(int), typeof(DiaryCell), "");
+            BindableProperty.Create("Time", typeof(string), typeof(DiaryCell), "");
 
         public string Time { get; set; }
 
