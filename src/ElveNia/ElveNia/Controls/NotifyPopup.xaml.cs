@@ -48,6 +48,7 @@ namespace ElveNia.Controls
             timer.Elapsed += delegate
             {
                 timer.Stop();
+                timer.Dispose();
                 MainThread.BeginInvokeOnMainThread(async () =>
                 {
                     await this.Navigation.RemovePopupPageAsync(this);

@@ -27,7 +27,7 @@ namespace ElveNia.Helpers
 
         private static byte[] Operate(byte[] data, byte[] bKey, byte[] bVector, AesOperationWay aesOperationWay)
         {
-            Aes aesAlg = Aes.Create();
+            using Aes aesAlg = Aes.Create();
             aesAlg.Key = bKey;
             aesAlg.IV = bVector;
             aesAlg.Padding = PaddingMode.Zeros;
@@ -41,7 +41,10 @@ namespace ElveNia.Helpers
             {
                 cryptoTransform = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
             }
-            return cryptoTransform.TransformFinalBlock(data, 0, data.Length);
+            using (cryptoTransform)
+            {
+                return cryptoTransform.TransformFinalBlock(data, 0, data.Length);
+            }
         }
     }
 }

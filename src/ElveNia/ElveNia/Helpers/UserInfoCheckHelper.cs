@@ -6,7 +6,7 @@ namespace ElveNia.Helpers
     {
         public static bool IsEmail(string email)
         {
-            string matchEmailPattern = @"([a-zA-Z0-9_\.\-])+\@(([a-zA-Z0-9\-])+\.)+([a-zA-Z0-9]{2,5})+";
+            string matchEmailPattern = @"^\s*([a-zA-Z0-9_\.\-])+\@(([a-zA-Z0-9\-])+\.)+([a-zA-Z0-9]{2,})\s*$";
             return Regex.IsMatch(email, matchEmailPattern, RegexOptions.IgnoreCase);
 
         }
