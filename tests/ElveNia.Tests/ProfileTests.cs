@@ -52,6 +52,15 @@ namespace ElveNia.Tests
             phone.Shows("== MinePage ==");
             Assert.Equal("secret2", SettingHelper.Password);
             Driver.Start(keepSettings: true).Shows("tabs: *1 日记本");
+            phone = Driver.SignUpAndLogIn(Driver.NewPhoneNumber());
+            phone.Do("tab 2");
+            phone.Tap("Cell 更改密码");
+            phone.Type("oldPassword", "secret1");
+            phone.Type("newPassword", "secret2");
+            phone.Type("passwordAgain", "secret2");
+            phone.Tap("Button 确认修改");
+            phone.Shows("alert: 修改失败");
+            Assert.Equal("secret1", SettingHelper.Password);
         }
 
         [Fact]

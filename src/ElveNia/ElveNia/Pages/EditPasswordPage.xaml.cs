@@ -38,11 +38,12 @@ namespace ElveNia.Pages {
                 }
                 if (newPassword.Text != UserInfoHelper.LogInUser.Password) {
                     try {
-                        await WebApiHelper.PostData("user", "ChangePasswordE",
+                        if (!Convert.ToBoolean(await WebApiHelper.PostData("user", "ChangePasswordE",
                             JsonConvert.SerializeObject(new {
                                 email = UserInfoHelper.LogInUser.Email,
                                 newPassword = newPassword.Text
-                            }), true);
+                            }), true)))
+                            throw new Exception();
                     }
                     catch {
                         await DisplayAlert("修改失败", "服务器连接错误", "关闭");
