@@ -60,6 +60,7 @@ namespace ElveNia.Tests
             phone.Type("passwordAgain", "secret2");
             phone.Tap("Button 确认修改");
             phone.Shows("alert: 修改失败");
+            phone.Do("ok");
             Assert.Equal("secret1", SettingHelper.Password);
         }
 
