@@ -4,7 +4,7 @@ using Xamarin.Forms;
 
 namespace ElveNia.Pages
 {
-    class Data2WeedConverter : IValueConverter
+    class Date2WeekConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
