@@ -17,7 +17,7 @@ namespace ElveNia.Tests
             phone.Type("codeEntry", Driver.Code(account));
             phone.Type("PasswordEntry", "secret1");
             phone.Type("PasswordAgain", "secret1");
-            phone.Type("RecommentEntry", "1");
+            phone.Type("RecommendEntry", "1");
             phone.Tap("Button 注册");
             phone.Shows("== LogInPage ==", "Entry Account: \"" + account + "\"", "Entry Password: \"*******\"", "popup: 推荐码正确，加送10天会员");
         }
@@ -52,7 +52,7 @@ namespace ElveNia.Tests
             phone.Tap("Button 注册");
             phone.Shows("popup: 验证码不正确，请检查后重试");
             phone.Type("codeEntry", Driver.Code(account));
-            phone.Type("RecommentEntry", "99999");
+            phone.Type("RecommendEntry", "99999");
             phone.Tap("Button 注册");
             phone.Shows("popup: 不存在该推荐码，请检查后重试。", "== SignUpPage ==");
         }

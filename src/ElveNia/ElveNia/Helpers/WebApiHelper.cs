@@ -18,7 +18,7 @@ namespace MineNor.Helpers
         /// <summary>
         /// 扩展网址
         /// </summary>
-        static readonly string extentionUrl = Environment.GetEnvironmentVariable("ELVENIA_RTF_API") ?? "https://diary-api.example:89/";
+        static readonly string extensionUrl = Environment.GetEnvironmentVariable("ELVENIA_RTF_API") ?? "https://diary-api.example:89/";
         /// <summary>
         /// 执行请求
         /// </summary>
@@ -89,7 +89,7 @@ namespace MineNor.Helpers
             string result = null;
             await Task.Run(() =>
             {
-                result = Post(extentionUrl + controller + "/" + action, postData, null);
+                result = Post(extensionUrl + controller + "/" + action, postData, null);
             });
             return result;
         }

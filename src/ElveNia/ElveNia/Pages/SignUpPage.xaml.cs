@@ -68,9 +68,9 @@ namespace ElveNia.Pages
 
             try
             {
-                if (!string.IsNullOrEmpty(RecommentEntry.Text?.Trim()))
+                if (!string.IsNullOrEmpty(RecommendEntry.Text?.Trim()))
                 {
-                    var returnValue = Convert.ToInt32(await WebApiHelper.PostData("Diary", "AddRecommendSucceedNum", "\"" + RecommentEntry.Text?.Trim() + "\"", true));
+                    var returnValue = Convert.ToInt32(await WebApiHelper.PostData("Diary", "AddRecommendSucceedNum", "\"" + RecommendEntry.Text?.Trim() + "\"", true));
                     if (returnValue == 0)
                     {
                         await PopupHelper.ShowNotifyPopup(this, "不存在该推荐码，请检查后重试。");
@@ -95,7 +95,7 @@ namespace ElveNia.Pages
                 var returnData = Convert.ToBoolean(await WebApiHelper.PostData("user", "AddUser",
                 JsonConvert.SerializeObject(user), true));
                 if (returnData == false) throw new Exception();
-                if (!string.IsNullOrEmpty(RecommentEntry.Text?.Trim()))
+                if (!string.IsNullOrEmpty(RecommendEntry.Text?.Trim()))
                 {
                     user = JsonConvert.DeserializeObject<User>(await WebApiHelper.PostData("user", _IsEmail ? "LogInE" : "LogInP", "{\"" + (_IsEmail ? "email" : "phoneNumber") + "\":" + JsonConvert.ToString(_EP) + ", \"password\":" + JsonConvert.ToString(PasswordEntry.Text) + "}", true));
                     var result = await WebApiHelper.PostData("user", "appendVip",

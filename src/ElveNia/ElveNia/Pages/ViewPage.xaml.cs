@@ -33,7 +33,7 @@ namespace ElveNia.Pages
             try
             {
                 DiaryModel = BindingContext as DiaryModel;
-                DataLabel.Text = DateTime.ParseExact(DiaryModel.Diary.Time.ToString(), "yyMMdd", CultureInfo.InvariantCulture).ToString("yy/MM/dd  ddd");
+                DateLabel.Text = DateTime.ParseExact(DiaryModel.Diary.Time.ToString(), "yyMMdd", CultureInfo.InvariantCulture).ToString("yy/MM/dd  ddd");
                 titleLabel.Text = DiaryModel.Diary.Title ?? "";
                 WeatherLabel.Text = DiaryModel.Diary.Weather ?? "";
                 LocationLabel.Text = DiaryModel.Diary.Location ?? "";
