@@ -64,8 +64,8 @@ namespace ElveNia.Pages
                     return;
                 }
                 _Email = EmailEntry.Text.Trim();
-                var json = Convert.ToInt32(await WebApiHelper.PostData("user", "ExistUserE", @"""" + _Email + @"""", true));
-                if (json == 1)
+                var existResult = Convert.ToInt32(await WebApiHelper.PostData("user", "ExistUserE", @"""" + _Email + @"""", true));
+                if (existResult == 1)
                 {
                     if (await DisplayAlert("修改失败", "该邮箱已注册，是否登录该账号？", "登录", "取消"))
                     {
@@ -76,11 +76,11 @@ namespace ElveNia.Pages
                     }
                     return;
                 }
-                else if (json == 0)
+                else if (existResult == 0)
                 {
-                    var code = await WebApiHelper.PostData("Control", "SendCaptchaEmail", @"""" + _Email + @"""", true);
-                    var text = Convert.FromBase64String(code.Substring(1, code.Length - 2));
-                    if (text == null || text.Length != 16)
+                    var captchaBase64 = await WebApiHelper.PostData("Control", "SendCaptchaEmail", @"""" + _Email + @"""", true);
+                    var captchaCode = Convert.FromBase64String(captchaBase64.Substring(1, captchaBase64.Length - 2));
+                    if (captchaCode == null || captchaCode.Length != 16)
                         throw new Exception();
                     await PopupHelper.ShowNotifyPopup(this, "如果没收到邮件，请检查垃圾箱。");
                     var timer = new Timer()
@@ -107,7 +107,7 @@ namespace ElveNia.Pages
                         });
                     };
                     timer.Start();
-                    _EmailCode = Encoding.UTF8.GetString(EnAndDeHelper.Byte2Byte(text, Helpers.AesOperationWay.Decrypt)).Substring(0, 6);
+                    _EmailCode = Encoding.UTF8.GetString(EnAndDeHelper.Byte2Byte(captchaCode, Helpers.AesOperationWay.Decrypt)).Substring(0, 6);
                     return;
                 }
                 throw new Exception();

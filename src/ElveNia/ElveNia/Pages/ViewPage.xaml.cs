@@ -38,18 +38,18 @@ namespace ElveNia.Pages
                 WeatherLabel.Text = DiaryModel.Diary.Weather ?? "";
                 LocationLabel.Text = DiaryModel.Diary.Location ?? "";
                 FeelingLabel.Text = DiaryModel.Diary.Feelings ?? "";
-                string url;
+                string html;
                 if (DiaryModel.Diary.UseMarkdown)
                 {
                     var markdown = new HeyRed.MarkdownSharp.Markdown();
-                    url = markdown.Transform(Encoding.Unicode.GetString(DiaryModel.Diary.DiaryContent));
+                    html = markdown.Transform(Encoding.Unicode.GetString(DiaryModel.Diary.DiaryContent));
                 }
                 else
                 {
-                    string[] d = new string[] { Convert.ToBase64String(DiaryModel.Diary.DiaryContent) };
-                    url = JsonConvert.DeserializeObject<String[]>(await WebApiHelper.PostData2("Rtf", "BinaryRtf2Html", JsonConvert.SerializeObject(d)))[0];
+                    string[] postData = new string[] { Convert.ToBase64String(DiaryModel.Diary.DiaryContent) };
+                    html = JsonConvert.DeserializeObject<String[]>(await WebApiHelper.PostData2("Rtf", "BinaryRtf2Html", JsonConvert.SerializeObject(postData)))[0];
                 }
-               webView.Source = new HtmlWebViewSource { Html = url };
+               webView.Source = new HtmlWebViewSource { Html = html };
             }
             catch(Exception ex)
             {
