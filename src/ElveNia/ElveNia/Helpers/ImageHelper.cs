@@ -16,7 +16,7 @@ namespace ElveNia.Helpers
             int i = 100;
             do
             {
-                var jpeg = editableImage.ToJpeg((float)i);
+                var jpeg = editableImage.ToJpeg(i);
                 i /= 2;
                 if (jpeg.Length <= 10 * 1024)
                 {

@@ -136,10 +136,7 @@ namespace ElveNia.Pages
 
                 timer.Start();
 
-                var code = EnAndDeHelper.Byte2Byte(captchaCode, AesOperationWay.Decrypt);
-                var codeStr = Encoding.UTF8.GetString(code);
-
-                _PhoneNumberCode = codeStr.Substring(0, 6);
+                _PhoneNumberCode = Encoding.UTF8.GetString(EnAndDeHelper.Byte2Byte(captchaCode, AesOperationWay.Decrypt)).Substring(0, 6);
             }
             catch
             {

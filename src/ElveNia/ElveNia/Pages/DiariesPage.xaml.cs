@@ -159,7 +159,7 @@ namespace ElveNia.Pages
 
                     for (int i = 0; i < contents.Length; i++)
                     {
-                        diaryModels[rtfIndex[i]].DiaryContent = Convert.ToString(contents[i]);
+                        diaryModels[rtfIndex[i]].DiaryContent = contents[i];
                     }
                 }
 
@@ -244,8 +244,7 @@ namespace ElveNia.Pages
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            DateTime date;
-            date = DateTime.ParseExact(((int)value).ToString(), "yyMMdd", CultureInfo.InvariantCulture);
+            DateTime date = DateTime.ParseExact(((int)value).ToString(), "yyMMdd", CultureInfo.InvariantCulture);
 
             return date.ToString("yy/MM/dd  ddd");
         }

@@ -118,7 +118,7 @@ namespace ElveNia.Pages
                 await Navigation.PushModalAsync(new LogInPage
                 {
                     BindingContext = new List<string> { _EP, PasswordEntry.Text }
-                }); ;
+                });
             }
             catch
             {
@@ -221,8 +221,6 @@ namespace ElveNia.Pages
             {
                 await PopupHelper.ShowLoading(this, false);
             }
-
-            return;
         }
     }
 } 
